@@ -1,0 +1,13 @@
+namespace WinMemoryCleaner.HyperBoost.Enums;
+
+/// <summary>
+/// Describes whether estimated completion time is reliable enough to display.
+/// </summary>
+public enum EtaState
+{
+    Unknown,
+    Calculating,
+    Available,
+    Completed,
+    Unavailable
+}
