@@ -117,7 +117,7 @@ namespace WinMemoryCleaner.HyperBoost.Services
             if (IsWindowsCoreDirectory(normalized)) return SafetyValidationResult.Denied("Target is inside a critical Windows system directory (System32, SysWOW64, Boot).", normalized);
             if (IsDevelopmentOrDatabaseAsset(normalized)) return SafetyValidationResult.Denied("Target contains source code, git repository, or database files.", normalized);
 
-            if (operationType == SafetyOperationType.Delete)
+            if (operationType == SafetyOperationType.DeleteFile)
             {
                 string ext = Path.GetExtension(normalized);
                 if (ProtectedExtensions.Contains(ext)) return SafetyValidationResult.Denied($"File extension '{ext}' is protected from deletion.", normalized);

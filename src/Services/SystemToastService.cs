@@ -161,7 +161,7 @@ namespace cleaner.Helpers
                 "⚡ Talvorix System Booster Notification",
                 "System health alerts are active. You will receive native Windows notifications for high RAM or CPU load.",
                 () => {
-                    var mainVm = DependencyInjection.Container.Resolve<WinMemoryCleaner.MainViewModel>();
+                    var mainVm = WinMemoryCleaner.DependencyInjection.Container.Resolve<WinMemoryCleaner.MainViewModel>();
                     mainVm?.BoostAllCommand?.Execute(null);
                 },
                 force: true

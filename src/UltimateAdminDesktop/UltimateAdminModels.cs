@@ -112,4 +112,202 @@ namespace WinMemoryCleaner.UltimateAdmin.Models
         [JsonPropertyName("message")]
         public string? Message { get; set; }
     }
+
+    public class UserInfoDto
+    {
+        [JsonPropertyName("name")]
+        public string? Name { get; set; }
+
+        [JsonPropertyName("email")]
+        public string? Email { get; set; }
+
+        [JsonPropertyName("phone")]
+        public string? Phone { get; set; }
+
+        [JsonPropertyName("avatar")]
+        public string? Avatar { get; set; }
+    }
+
+    public class AuthExchangeResponse
+    {
+        [JsonPropertyName("accessToken")]
+        public string? AccessToken { get; set; }
+
+        [JsonPropertyName("user")]
+        public UserInfoDto? User { get; set; }
+    }
+
+    public class DirectExchangeRequest
+    {
+        [JsonPropertyName("provider")]
+        public string Provider { get; set; } = string.Empty;
+
+        [JsonPropertyName("email")]
+        public string Email { get; set; } = string.Empty;
+
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = string.Empty;
+
+        [JsonPropertyName("avatar")]
+        public string? Avatar { get; set; }
+
+        [JsonPropertyName("installationId")]
+        public string InstallationId { get; set; } = string.Empty;
+    }
+
+    public class UpdatePhoneRequest
+    {
+        [JsonPropertyName("phone")]
+        public string Phone { get; set; } = string.Empty;
+
+        [JsonPropertyName("countryCode")]
+        public string CountryCode { get; set; } = string.Empty;
+
+        [JsonPropertyName("shortname")]
+        public string Shortname { get; set; } = string.Empty;
+    }
+
+    public class TicketMessageDto
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; } = string.Empty;
+
+        [JsonPropertyName("message")]
+        public string Message { get; set; } = string.Empty;
+
+        [JsonPropertyName("senderName")]
+        public string? SenderName { get; set; }
+
+        [JsonPropertyName("createdAt")]
+        public DateTime CreatedAt { get; set; }
+    }
+
+    public class TicketDto
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; } = string.Empty;
+
+        [JsonPropertyName("ticketNumber")]
+        public string TicketNumber { get; set; } = string.Empty;
+
+        [JsonPropertyName("subject")]
+        public string Subject { get; set; } = string.Empty;
+
+        [JsonPropertyName("status")]
+        public string Status { get; set; } = string.Empty;
+
+        [JsonPropertyName("messages")]
+        public System.Collections.Generic.List<TicketMessageDto> Messages { get; set; } = new();
+    }
+
+    public class CreateTicketRequest
+    {
+        [JsonPropertyName("subject")]
+        public string Subject { get; set; } = string.Empty;
+
+        [JsonPropertyName("message")]
+        public string Message { get; set; } = string.Empty;
+
+        [JsonPropertyName("category")]
+        public string Category { get; set; } = "General";
+
+        [JsonPropertyName("priority")]
+        public string Priority { get; set; } = "medium";
+    }
+
+    public class AddMessageRequest
+    {
+        [JsonPropertyName("message")]
+        public string Message { get; set; } = string.Empty;
+    }
+
+    public class RegisterInstallRequest
+    {
+        [JsonPropertyName("installationId")]
+        public string InstallationId { get; set; } = string.Empty;
+
+        [JsonPropertyName("deviceFingerprint")]
+        public string DeviceFingerprint { get; set; } = string.Empty;
+
+        [JsonPropertyName("deviceName")]
+        public string DeviceName { get; set; } = string.Empty;
+
+        [JsonPropertyName("platform")]
+        public string Platform { get; set; } = string.Empty;
+
+        [JsonPropertyName("architecture")]
+        public string Architecture { get; set; } = string.Empty;
+
+        [JsonPropertyName("osName")]
+        public string OsName { get; set; } = string.Empty;
+
+        [JsonPropertyName("osVersion")]
+        public string OsVersion { get; set; } = string.Empty;
+
+        [JsonPropertyName("clientVersion")]
+        public string ClientVersion { get; set; } = string.Empty;
+    }
+
+    public class RegisterInstallResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("installationId")]
+        public string? InstallationId { get; set; }
+
+        [JsonPropertyName("credential")]
+        public string? Credential { get; set; }
+    }
+
+    public class HeartbeatResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+    }
+
+    public class CheckUpdateRequest
+    {
+        [JsonPropertyName("currentVersion")]
+        public string CurrentVersion { get; set; } = string.Empty;
+
+        [JsonPropertyName("platform")]
+        public string Platform { get; set; } = string.Empty;
+
+        [JsonPropertyName("architecture")]
+        public string Architecture { get; set; } = string.Empty;
+
+        [JsonPropertyName("channel")]
+        public string Channel { get; set; } = string.Empty;
+
+        [JsonPropertyName("deviceId")]
+        public string DeviceId { get; set; } = string.Empty;
+    }
+
+    public class NotificationDto
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; } = string.Empty;
+
+        [JsonPropertyName("title")]
+        public string Title { get; set; } = string.Empty;
+
+        [JsonPropertyName("message")]
+        public string Message { get; set; } = string.Empty;
+
+        [JsonPropertyName("actionUrl")]
+        public string? ActionUrl { get; set; }
+    }
+
+    public class NotificationInteractionRequest
+    {
+        [JsonPropertyName("notificationId")]
+        public string NotificationId { get; set; } = string.Empty;
+
+        [JsonPropertyName("eventType")]
+        public string EventType { get; set; } = string.Empty;
+
+        [JsonPropertyName("installationId")]
+        public string InstallationId { get; set; } = string.Empty;
+    }
 }

@@ -9,5 +9,6 @@ public enum GovernorState
     Balanced,
     Throttled,
     Paused,
-    Critical
+    Critical,
+    Unknown
 }

@@ -10,5 +10,8 @@ public enum DriveOptimizationState
     Eligible,
     Processed,
     Skipped,
-    Failed
+    Failed,
+    Pending,
+    Deferred,
+    Excluded
 }

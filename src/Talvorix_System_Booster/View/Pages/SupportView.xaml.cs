@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using DependencyInjection;
+using WinMemoryCleaner.DependencyInjection;
 using WinMemoryCleaner.UltimateAdmin;
 using WinMemoryCleaner.UltimateAdmin.Models;
 using WinMemoryCleaner.View.Dialog;

@@ -1,0 +1,8 @@
+namespace WinMemoryCleaner.Enums
+{
+    public enum Theme
+    {
+        Dark,
+        Light
+    }
+}
