@@ -134,6 +134,9 @@ namespace cleaner.Helpers
                 nativeSent = false;
             }
 
+            // Without the native Windows toast, the in-app card carries the same alert and fix action.
+            if (!nativeSent) cleaner.widget.SystemAlertToastWindow.ShowAlert(alertType, title, message, alertType, onFixAction!);
+
             if (!nativeSent && _notifyIcon != null)
             {
                 try

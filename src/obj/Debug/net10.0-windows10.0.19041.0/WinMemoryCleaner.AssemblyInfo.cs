@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("WinMemoryCleaner")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+8256a9a2d4081a78db246272712021ca3015be72")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+3a12ea499be069800a5541ba732884a21dbcde14")]
 [assembly: System.Reflection.AssemblyProductAttribute("Talvorix System Booster")]
 [assembly: System.Reflection.AssemblyTitleAttribute("WinMemoryCleaner")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
