@@ -59,6 +59,7 @@ namespace WinMemoryCleaner.UltimateAdmin.Models
         [JsonPropertyName("phonecode")]
         public int Phonecode { get; set; }
 
+        [JsonIgnore]
         public string PhoneCode
         {
             get => $"+{Phonecode}";

@@ -110,10 +110,7 @@ namespace WinMemoryCleaner.UltimateAdmin
                 };
                 Process.Start(psi);
 
-                System.Windows.Application.Current?.Dispatcher.Invoke(() =>
-                {
-                    System.Windows.Application.Current.Shutdown();
-                });
+                ShutdownApplication();
 
                 return true;
             }
@@ -121,6 +118,16 @@ namespace WinMemoryCleaner.UltimateAdmin
             {
                 return false;
             }
+        }
+
+        // Kept out of the download method so that it can run where WPF is absent until the installer starts.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ShutdownApplication()
+        {
+            System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+            {
+                System.Windows.Application.Current.Shutdown();
+            });
         }
     }
 }
