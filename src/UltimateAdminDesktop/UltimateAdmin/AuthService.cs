@@ -49,7 +49,8 @@ namespace WinMemoryCleaner.UltimateAdmin
             }
             catch (Exception) when (ct.IsCancellationRequested)
             {
-                throw new OperationCanceledException(ct);
+                // Cancelled from the dialog, which has closed itself already.
+                return false;
             }
 
             string? code = context.Request.QueryString["code"];
