@@ -139,7 +139,8 @@ namespace WinMemoryCleaner.HyperBoost.Engines
 
                 void Step(bool enabled, string name, Func<EngineResult> step)
                 {
-                    if (!enabled || token.IsCancellationRequested) return;
+                    // While the run is paused, no further step starts until it is resumed or cancelled.
+                    if (!enabled || !governor.Throttle(token)) return;
                     Log($"{name}...");
                     onProgress?.Invoke(new EngineProgressReport { EngineName = name, Stage = name, CurrentTask = "Starting", IsIndeterminate = true });
                     EngineResult engineResult;
@@ -158,7 +159,7 @@ namespace WinMemoryCleaner.HyperBoost.Engines
                 EngineResult RunEngine(IHyperBoostEngine engine) =>
                     plan.IsDryRun ? engine.Analyze(token, onProgress) : engine.Execute(token, onProgress);
 
-                Step(plan.RunStorage, "Storage Recovery", () => RecoverStorage(plan.IsDryRun, token));
+                Step(plan.RunStorage, "Storage Recovery", () => RecoverStorage(plan.IsDryRun, governor, token));
                 Step(plan.RunCache, "Rebuildable Cache Engine", () => RunEngine(new CacheEngine(governor, Log)));
                 Step(plan.RunMemory, "Memory Optimization", () => OptimizeMemory(plan, governor, result, token, Log, onProgress));
                 Step(plan.RunProcessPriority, "Process Priorities", () =>
@@ -209,10 +210,14 @@ namespace WinMemoryCleaner.HyperBoost.Engines
 
             Log(result.SummaryText);
 
-            if (!plan.IsDryRun)
+            if (plan.IsDryRun)
+            {
+                Log(result.SystemProfileSummary ?? string.Empty);
+            }
+            else
             {
                 OptimizationHistoryService.Instance.AddRecord(CreateHistoryRecord(plan, result));
-                SystemToastService.SendBoostCompleteAlert(result.FormattedTotalReclaimed, result.TotalDuration.TotalSeconds);
+                if (result.Success) SystemToastService.SendBoostCompleteAlert(result.FormattedTotalReclaimed, result.TotalDuration.TotalSeconds);
             }
 
             return result;
@@ -252,18 +257,29 @@ namespace WinMemoryCleaner.HyperBoost.Engines
                 result.ErrorMessage = string.Join("; ", result.EngineResults.SelectMany(r => r.Errors));
 
             result.SystemProfileSummary = $"{plan.Name}: {result.OperationsCompleted} completed, {result.OperationsSkipped} skipped, {result.OperationsFailed} failed.";
+            if (plan.IsDryRun)
+            {
+                var estimates = result.EngineResults.Where(r => r.EstimatedSavings > 0).Select(r => $"{r.EngineName} {EngineResult.FormatBytes(r.EstimatedSavings)}").ToList();
+                result.SystemProfileSummary += $" {EngineResult.FormatBytes(result.BytesCandidate)} could be reclaimed in all" +
+                    (estimates.Count > 0 ? $": {string.Join(", ", estimates)}." : ".");
+            }
         }
 
-        private static EngineResult RecoverStorage(bool isDryRun, CancellationToken token)
+        private static EngineResult RecoverStorage(bool isDryRun, ResourceGovernor governor, CancellationToken token)
         {
             var engineResult = new EngineResult { EngineName = "Storage Recovery" };
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-            var reports = isDryRun
-                ? new[] { ("Junk", SystemDiskCleanerService.ScanJunkFiles(token)), ("Temp", SystemDiskCleanerService.ScanTempFiles(token)), ("Log", SystemDiskCleanerService.ScanLogFiles(token)) }
-                : new[] { ("Junk", SystemDiskCleanerService.CleanJunkFiles(token)), ("Temp", SystemDiskCleanerService.CleanTempFiles(token)), ("Log", SystemDiskCleanerService.CleanLogFiles(token)) };
-
-            foreach (var (category, report) in reports)
+            var categories = new (string, Func<CancellationToken, Action<string, long>?, SystemDiskCleanerService.CategoryReport>, Func<CancellationToken, Action<string, long>?, SystemDiskCleanerService.CategoryReport>)[]
             {
+                ("Junk", SystemDiskCleanerService.ScanJunkFiles, SystemDiskCleanerService.CleanJunkFiles),
+                ("Temp", SystemDiskCleanerService.ScanTempFiles, SystemDiskCleanerService.CleanTempFiles),
+                ("Log", SystemDiskCleanerService.ScanLogFiles, SystemDiskCleanerService.CleanLogFiles)
+            };
+
+            foreach (var (category, scan, clean) in categories)
+            {
+                if (!governor.Throttle(token)) break;
+                var report = (isDryRun ? scan : clean)(token, null);
                 engineResult.ItemsProcessed += report.FilesCount;
                 if (isDryRun)
                 {
@@ -324,7 +340,7 @@ namespace WinMemoryCleaner.HyperBoost.Engines
 
             Parallel.ForEach(optimizers, new ParallelOptions { MaxDegreeOfParallelism = concurrency }, optimizer =>
             {
-                if (token.IsCancellationRequested || !optimizer.IsInstalled()) return;
+                if (!governor.Throttle(token) || !optimizer.IsInstalled()) return;
 
                 if (isDryRun)
                 {
@@ -339,7 +355,7 @@ namespace WinMemoryCleaner.HyperBoost.Engines
                 }
 
                 var optimization = optimizer.Optimize(token, log);
-                Interlocked.Increment(ref optimized);
+                if (optimization.ItemsCleaned > 0) Interlocked.Increment(ref optimized);
                 lock (engineResult)
                 {
                     engineResult.BytesDeleted += optimization.BytesCleaned;

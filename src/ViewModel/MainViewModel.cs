@@ -205,6 +205,16 @@ namespace WinMemoryCleaner
                     _ => "OK"
                 });
                 LastResult = result;
+
+                // The listed drives show what the run left.
+                foreach (var drive in result.Drives)
+                {
+                    var listed = Drives.FirstOrDefault(d => d.DriveLetter == drive.DriveLetter);
+                    if (listed == null) continue;
+                    drive.FreeBytes = drive.FreeBytesAfter;
+                    drive.IsSelected = listed.IsSelected;
+                    Drives[Drives.IndexOf(listed)] = drive;
+                }
             }
             catch (Exception ex)
             {

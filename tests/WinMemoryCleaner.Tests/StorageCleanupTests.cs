@@ -49,6 +49,9 @@ public class StorageCleanupTests
         Assert.Equal((1, 2048L), (optimized.ItemsCleaned, optimized.BytesCleaned));
         Assert.False(File.Exists(stale));
         Assert.True(File.Exists(fresh) && File.Exists(database));
+        // A second pass finds nothing left, so the run does not count Chrome as optimized again.
+        var again = chrome.Optimize(CancellationToken.None, _ => { });
+        Assert.Equal((0, 0L), (again.ItemsCleaned, again.BytesCleaned));
     }
 
     [Fact]
