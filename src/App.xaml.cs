@@ -40,6 +40,7 @@ namespace WinMemoryCleaner
             var mainWindow = new MainWindow { Topmost = Settings.AlwaysOnTop };
             MainWindow = mainWindow;
             mainWindow.Show();
+            if (Settings.WidgetVisible) cleaner.widget.WidgetManager.ShowWidget();
 
             _ = StartAdminClientAsync();
         }

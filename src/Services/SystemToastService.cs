@@ -28,7 +28,10 @@ namespace cleaner.Helpers
             }
         }
 
-        private static void OnBalloonTipClicked(object? sender, EventArgs e)
+        // A balloon replaces the previous one, so its click acts on the latest alert's action.
+        private static void OnBalloonTipClicked(object? sender, EventArgs e) => ActivateAlert(_pendingAction);
+
+        private static void ActivateAlert(Action? fixAction)
         {
             System.Windows.Application.Current?.Dispatcher?.BeginInvoke(new Action(() =>
             {
@@ -51,7 +54,7 @@ namespace cleaner.Helpers
 
                 try
                 {
-                    _pendingAction?.Invoke();
+                    fixAction?.Invoke();
                 }
                 catch { }
             }));
@@ -123,7 +126,7 @@ namespace cleaner.Helpers
                 toast.Activated += (sender, args) =>
                 {
                     // Callback when clicked on balloon body or "Optimize Now" button
-                    OnBalloonTipClicked(null, EventArgs.Empty);
+                    ActivateAlert(onFixAction);
                 };
 
                 ToastNotificationManager.CreateToastNotifier("TorroTra").Show(toast);

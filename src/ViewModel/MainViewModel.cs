@@ -31,7 +31,7 @@ namespace WinMemoryCleaner
         private readonly HyperBoostEngineRuntime _runtime;
         private CancellationTokenSource? _boostCts;
         private CleaningLogItem? _runningLog;
-        private bool _isBusy, _isBoosting, _isBoostPaused, _isCpuOptimizing, _isWidgetVisible, _isProgressIndeterminate;
+        private bool _isBusy, _isBoosting, _isBoostPaused, _isCpuOptimizing, _isProgressIndeterminate;
         private int _selectedTabIndex;
         private Enums.Theme _selectedTheme = Enums.Theme.Dark;
         private HyperBoostPlan _selectedPlan;
@@ -318,12 +318,13 @@ namespace WinMemoryCleaner
 
         public bool IsWidgetVisible
         {
-            get => _isWidgetVisible;
+            get => Settings.WidgetVisible;
             set
             {
-                if (!Set(ref _isWidgetVisible, value)) return;
+                Settings.WidgetVisible = value;
                 if (value) WidgetManager.ShowWidget();
                 else WidgetManager.HideWidget();
+                OnPropertyChanged();
             }
         }
 
@@ -341,7 +342,7 @@ namespace WinMemoryCleaner
 
         public bool WidgetShowNetwork
         {
-            get => IsWidgetMetricShown("widget_internet_speed");
+            get => IsWidgetMetricShown("widget_internet_speed", shownByDefault: false);
             set => ShowWidgetMetric("widget_internet_speed", value);
         }
 
@@ -378,13 +379,14 @@ namespace WinMemoryCleaner
             }
         }
 
-        // The widget shows a metric unless its registry value is "0".
-        private static bool IsWidgetMetricShown(string key) => RegistryManager.GetString(key, "1") == "1";
+        // The widget shows a metric whose registry value is "1"; with none, RAM and CPU are shown and the internet speed is not.
+        private static bool IsWidgetMetricShown(string key, bool shownByDefault = true) => RegistryManager.GetString(key, shownByDefault ? "1" : "0") == "1";
 
         private void ShowWidgetMetric(string key, bool shown, [CallerMemberName] string? propertyName = null)
         {
             RegistryManager.Set(key, shown ? "1" : "0");
-            WidgetManager.RefreshWidget();
+            // Showing the widget re-reads its settings; refreshing a hidden one would show it.
+            if (IsWidgetVisible) WidgetManager.RefreshWidget();
             OnPropertyChanged(propertyName);
         }
 

@@ -19,6 +19,13 @@ namespace WinMemoryCleaner
             set => RegistryManager.Set("system_alert_toasts", value ? "1" : "0");
         }
 
+        /// <summary>Whether the floating widget is shown; it is unless the user turned it off.</summary>
+        public static bool WidgetVisible
+        {
+            get => RegistryManager.GetString("widget_visible", "1") == "1";
+            set => RegistryManager.Set("widget_visible", value ? "1" : "0");
+        }
+
         /// <summary>The widget's opacity, from 0.2 to 1.</summary>
         public static double WidgetOpacity
         {

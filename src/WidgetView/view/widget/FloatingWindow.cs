@@ -708,8 +708,9 @@ namespace cleaner.widget
 
             menu.Items.Add(CreateSeparator());
 
+            // Through the view model, so the choice is kept and the Settings box follows it.
             menu.Items.Add(CreateMenuItem("Hide Widget", "Hide until shown again from the app", IconHide, "#64748B",
-                () => Hide()));
+                () => { if (Container.Resolve<MainViewModel>() is { } vm) vm.IsWidgetVisible = false; else Hide(); }));
 
             menu.Items.Add(CreateMenuItem("Exit Application", "Quit Talvorix System Booster completely", IconExit, "#F87171",
                 () => App.Shutdown(true), danger: true));
