@@ -212,7 +212,8 @@ namespace WinMemoryCleaner.HyperBoost.Engines
 
             if (plan.IsDryRun)
             {
-                Log(result.SystemProfileSummary ?? string.Empty);
+                // Summarize sets it; a run that failed before that has no estimate, and no empty line is logged.
+                if (result.SystemProfileSummary != null) Log(result.SystemProfileSummary);
             }
             else
             {
