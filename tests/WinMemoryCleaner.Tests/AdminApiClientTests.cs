@@ -119,13 +119,17 @@ public class AdminApiClientTests
         Assert.Equal("4096", update.FileSizeBytes);
         Assert.Equal(newer.State.Release!.Sha256, update.ChecksumSha256);
 
-        // The download URL is relative to the active API's host; a file that does not match its checksum is not run.
+        // The download URL is relative to the active API's host; a file that does not match its checksum, or that
+        // comes with none, is not run.
         Environment.SetEnvironmentVariable(ApiRoutes.ApiBaseVariable, newer.ApiBase);
         try
         {
-            update.ChecksumSha256 = new string('0', 64);
-            Assert.False(await updates.DownloadAndInstallUpdateAsync(update));
-            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "TorroTraerUpdate", "TorroTraer_Setup_v99.1.0.exe")));
+            foreach (var checksum in new[] { new string('0', 64), null })
+            {
+                update.ChecksumSha256 = checksum;
+                Assert.False(await updates.DownloadAndInstallUpdateAsync(update));
+                Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "TorroTraerUpdate", "TorroTraer_Setup_v99.1.0.exe")));
+            }
         }
         finally
         {

@@ -46,7 +46,8 @@ namespace WinMemoryCleaner.UltimateAdmin
 
         public async Task<bool> DownloadAndInstallUpdateAsync(CheckUpdateResponse updateInfo, Action<int>? progressCallback = null, CancellationToken ct = default)
         {
-            if (string.IsNullOrEmpty(updateInfo.DownloadUrl)) return false;
+            // An installer with no checksum to verify it against is not downloaded or run.
+            if (string.IsNullOrEmpty(updateInfo.DownloadUrl) || string.IsNullOrWhiteSpace(updateInfo.ChecksumSha256)) return false;
 
             string tempDir = Path.Combine(Path.GetTempPath(), "TorroTraerUpdate");
             Directory.CreateDirectory(tempDir);
@@ -87,7 +88,7 @@ namespace WinMemoryCleaner.UltimateAdmin
 
                 fs.Close();
 
-                // Verify checksum SHA256 if provided
+                // Verify checksum SHA256 (required above)
                 if (!string.IsNullOrEmpty(updateInfo.ChecksumSha256))
                 {
                     using var sha = SHA256.Create();
