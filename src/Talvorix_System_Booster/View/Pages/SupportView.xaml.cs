@@ -166,8 +166,8 @@ namespace WinMemoryCleaner
                 return;
             }
 
-            string category = "General";
-            string priority = "medium";
+            string category = (ComboNewCategory?.SelectedItem as ComboBoxItem)?.Content as string ?? "General";
+            string priority = ((ComboNewPriority?.SelectedItem as ComboBoxItem)?.Content as string)?.ToLowerInvariant() ?? "medium";
 
             if (BtnSubmitTicket != null) BtnSubmitTicket.IsEnabled = false;
             try
@@ -232,6 +232,12 @@ namespace WinMemoryCleaner
                 {
                     ListTickets.SelectedItem = same;
                 }
+            }
+            else
+            {
+                // Give the unsent reply back unless something new was typed meanwhile.
+                if (TxtReply != null && string.IsNullOrEmpty(TxtReply.Text)) TxtReply.Text = replyText;
+                MessageBox.Show("Failed to send your reply. Please check your network connection and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
