@@ -115,6 +115,13 @@ public sealed class CacheEngine : IHyperBoostEngine
             }
         }
 
+        // What was already deleted counts, even when the run is cancelled afterwards.
+        result.BytesDeleted = isDryRun ? 0 : totalBytesFreed;
+        result.ItemsDeleted = isDryRun ? 0 : totalItemsProcessed;
+        result.EstimatedSavings = isDryRun ? totalBytesFreed : 0;
+        result.ItemsProcessed = totalItemsProcessed;
+        result.MaintenanceActions = maintenanceActions;
+
         if (token.IsCancellationRequested)
         {
             result.Status = OperationStatus.Cancelled;
@@ -122,11 +129,6 @@ public sealed class CacheEngine : IHyperBoostEngine
         else
         {
             result.Status = OperationStatus.Completed;
-            result.BytesDeleted = isDryRun ? 0 : totalBytesFreed;
-            result.ItemsDeleted = isDryRun ? 0 : totalItemsProcessed;
-            result.EstimatedSavings = isDryRun ? totalBytesFreed : 0;
-            result.ItemsProcessed = totalItemsProcessed;
-            result.MaintenanceActions = maintenanceActions;
 
             if (totalItemsProcessed == 0 && maintenanceActions == 0)
             {

@@ -137,9 +137,18 @@ namespace WinMemoryCleaner.HyperBoost.Engines
                 _governor.Throttle(token);
             }
 
+            // Directories already compacted count, even when the run is cancelled afterwards.
+            result.BytesCompacted = isDryRun ? 0 : totalBytesProcessed;
+            result.ItemsProcessed = filesCompacted;
+            result.FilesCompacted = isDryRun ? 0 : filesCompacted;
+            result.FilesSkipped = filesSkipped;
+            result.FilesFailed = filesFailed;
+            result.IsMeasurementAvailable = !anyMeasurementUnavailable;
+
             if (token.IsCancellationRequested || result.Status == OperationStatus.Cancelled)
             {
                 result.Status = OperationStatus.Cancelled;
+                result.BytesSaved = isDryRun ? 0 : totalVerifiedSavings;
             }
             else
             {
@@ -163,13 +172,6 @@ namespace WinMemoryCleaner.HyperBoost.Engines
                 {
                     result.Status = OperationStatus.Completed;
                 }
-
-                result.BytesCompacted = isDryRun ? 0 : totalBytesProcessed;
-                result.ItemsProcessed = filesCompacted;
-                result.FilesCompacted = isDryRun ? 0 : filesCompacted;
-                result.FilesSkipped = filesSkipped;
-                result.FilesFailed = filesFailed;
-                result.IsMeasurementAvailable = !anyMeasurementUnavailable;
 
                 if (isDryRun)
                 {
@@ -460,7 +462,8 @@ namespace WinMemoryCleaner.HyperBoost.Engines
                 {
                     foreach (var f in scan.DiscoveredFiles)
                     {
-                        if (token.IsCancellationRequested) break;
+                        // A sum cut short by cancellation is not a verified measurement.
+                        if (token.IsCancellationRequested) { verificationSuccess = false; break; }
                         try
                         {
                             long fileAllocated = NativeMethods.GetActualFileSizeOnDisk(f);
