@@ -260,5 +260,6 @@ public sealed class ResourceGovernor : IDisposable
     {
         _diskMonitor?.Dispose();
         _pauseEvent?.Dispose();
+        _selfProcess.Dispose();
     }
 }

@@ -221,9 +221,10 @@ namespace WinMemoryCleaner.HyperBoost.Engines
             }
             finally
             {
-                foreach (var candidate in candidates)
+                // Every enumerated process, the candidates and those a cancellation left unvisited.
+                foreach (var proc in systemProcesses)
                 {
-                    try { candidate.Proc.Dispose(); } catch { }
+                    try { proc.Dispose(); } catch { }
                 }
             }
 

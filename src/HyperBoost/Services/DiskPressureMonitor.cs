@@ -39,6 +39,7 @@ public sealed class DiskPressureMonitor : IDisposable
         }
         catch
         {
+            Dispose();
             _diskTimeCounter = null;
             _readBytesCounter = null;
             _writeBytesCounter = null;

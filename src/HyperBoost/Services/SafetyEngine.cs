@@ -256,6 +256,7 @@ namespace WinMemoryCleaner.HyperBoost.Services
 
                         if (!string.IsNullOrEmpty(procPath) && IsChildOf(procPath, normalizedDir))
                         {
+                            foreach (var other in procs) other.Dispose();
                             return DirectoryProcessState.Running;
                         }
                     }

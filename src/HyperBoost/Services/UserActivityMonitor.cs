@@ -79,7 +79,7 @@ namespace WinMemoryCleaner.HyperBoost.Services
                 }
 
                 NativeMethods.GetWindowThreadProcessId(foreground, out int processId);
-                if (processId == 0 || processId == Process.GetCurrentProcess().Id)
+                if (processId == 0 || processId == Environment.ProcessId)
                 {
                     return false;
                 }

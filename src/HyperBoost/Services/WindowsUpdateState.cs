@@ -44,8 +44,9 @@ namespace WinMemoryCleaner.HyperBoost.Services
                 try
                 {
                     using (var searcher = new ManagementObjectSearcher("SELECT State FROM Win32_Service WHERE Name='wuauserv'"))
+                    using (var services = searcher.Get())
                     {
-                        foreach (ManagementObject service in searcher.Get())
+                        foreach (ManagementObject service in services)
                         {
                             using (service)
                             {
