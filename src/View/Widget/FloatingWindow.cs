@@ -145,7 +145,11 @@ namespace cleaner.widget
         /// </summary>
         public void RefreshSettings()
         {
+            // LoadSettings overwrites the field, so the section's appearance is told from the value before it.
+            bool speedWasShown = speedShow;
             LoadSettings();
+            if (speedShow && !speedWasShown)
+                internetMonitor.ResetBaseline();
             CustomizeWindowAppearance(ramShow, cpuShow, speedShow);
             Resume();
 
