@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using WinMemoryCleaner.UltimateAdmin.Models;
@@ -17,15 +18,9 @@ namespace WinMemoryCleaner.UltimateAdmin
 
         public async Task<List<TicketDto>> GetTicketsAsync(CancellationToken ct = default)
         {
-            try
-            {
-                var response = await _client.GetAsync<List<TicketDto>>("support/tickets", ct);
-                return response ?? new List<TicketDto>();
-            }
-            catch
-            {
-                return new List<TicketDto>();
-            }
+            // The client gives a failed request back as null; it is raised, not shown as a user with no tickets.
+            var response = await _client.GetAsync<List<TicketDto>>("support/tickets", ct);
+            return response ?? throw new HttpRequestException("Your support tickets could not be loaded.");
         }
 
         public async Task<TicketDto?> CreateTicketAsync(string subject, string message, string category = "General", string priority = "medium", CancellationToken ct = default)

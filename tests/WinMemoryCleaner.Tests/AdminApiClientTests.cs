@@ -58,11 +58,12 @@ public class AdminApiClientTests
         var client = server.NewClient();
         var support = new SupportService(client);
 
-        // Signed out: the server refuses and the list stays empty.
-        Assert.Empty(await support.GetTicketsAsync());
+        // Signed out: the server refuses, and the refusal is raised rather than shown as no tickets.
+        await Assert.ThrowsAsync<HttpRequestException>(() => support.GetTicketsAsync());
         Assert.Null(await support.CreateTicketAsync("Slow PC", "It is slow."));
 
         Assert.True(await new AuthService(client).ExchangeDirectAsync("google", "bob@example.test", "Bob"));
+        Assert.Empty(await support.GetTicketsAsync());
         Assert.Null(await support.CreateTicketAsync(" ", "No subject"));
         Assert.Null(await support.CreateTicketAsync("No message", ""));
 

@@ -96,6 +96,7 @@ namespace WinMemoryCleaner
             {
                 if (TicketsLayoutContainer != null) TicketsLayoutContainer.Visibility = Visibility.Collapsed;
                 if (TicketsEmptyStateContainer != null) TicketsEmptyStateContainer.Visibility = Visibility.Visible;
+                MessageBox.Show("Failed to load your support tickets. Please check your network connection and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
