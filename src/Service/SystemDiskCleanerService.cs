@@ -124,6 +124,8 @@ namespace WinMemoryCleaner.Service
                     {
                         FileInfo fi = new FileInfo(filePath);
                         if (!fi.Exists) continue;
+                        // Only what the matching clean would delete is counted.
+                        if (DateTime.UtcNow - fi.LastWriteTimeUtc < MinFileAge) continue;
 
                         report.Bytes += fi.Length;
                         report.FilesCount++;
@@ -172,7 +174,11 @@ namespace WinMemoryCleaner.Service
         public static CategoryReport CleanLogFiles(CancellationToken token, Action<string, long>? progress = null)
         {
             CategoryReport report = new CategoryReport();
+            string windowsDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            // The same folders that ScanLogFiles counts.
+            CleanDirectory(Path.Combine(windowsDir, "Logs", "CBS"), report, token, progress, "*.log", true);
             CleanDirectory(Path.GetTempPath(), report, token, progress, "*.log", false);
+            CleanDirectory(Path.Combine(windowsDir, "Logs", "WindowsUpdate"), report, token, progress, "*.log", true);
             return report;
         }
 
