@@ -144,11 +144,11 @@ namespace WinMemoryCleaner.HyperBoost.Engines
             result.FilesSkipped = filesSkipped;
             result.FilesFailed = filesFailed;
             result.IsMeasurementAvailable = !anyMeasurementUnavailable;
+            result.BytesSaved = isDryRun ? 0 : totalVerifiedSavings;
 
             if (token.IsCancellationRequested || result.Status == OperationStatus.Cancelled)
             {
                 result.Status = OperationStatus.Cancelled;
-                result.BytesSaved = isDryRun ? 0 : totalVerifiedSavings;
             }
             else
             {
@@ -175,13 +175,11 @@ namespace WinMemoryCleaner.HyperBoost.Engines
 
                 if (isDryRun)
                 {
-                    result.BytesSaved = 0;
                     result.EstimatedSavings = 0;
                     result.Actions.Add($"Storage Compaction Assessment: {filesCompacted} files evaluated across {directories.Count} directories ({FormatBytes(totalBytesProcessed)} scanned). (Dry-run mode: no changes applied).");
                 }
                 else
                 {
-                    result.BytesSaved = totalVerifiedSavings;
                     if (totalVerifiedSavings > 0)
                     {
                         result.Actions.Add($"Storage Compaction: Processed {FormatBytes(totalBytesProcessed)}, verified {FormatBytes(totalVerifiedSavings)} space saved on disk ({filesCompacted} files).");
